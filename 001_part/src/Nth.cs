@@ -1,0 +1,73 @@
+using System;
+using System.Linq;
+using System.Text;
+using Microsoft.SqlServer.Server;
+using System.Data.SqlTypes;
+using System.IO;
+
+[Serializable]
+[SqlUserDefinedAggregate(Format.UserDefined, IsInvariantToDuplicates = false, IsInvariantToNulls = true,
+IsInvariantToOrder = true, MaxByteSize = -1)]
+public class Nth : IBinarySerialize
+{
+
+    private StringBuilder recs_buffer;
+    private long recs_cnt;
+
+    public void Init()
+    {
+        recs_buffer = new StringBuilder();
+        recs_cnt = 0;
+    }
+
+    /// <summary>
+    /// Keeps only the value whose running row position equals rec_no, so rec_no counts from 1 and
+    /// null rows still advance the count.
+    /// </summary>
+    public void Accumulate(SqlString rec_value, SqlInt64 rec_no)
+    {
+        recs_cnt++;
+        if (!rec_value.IsNull)
+        {
+            // A null rec_no gives an unknown comparison, which IsTrue treats as false, so nothing
+            // is kept.
+            if ((rec_no == recs_cnt).IsTrue)
+            {
+                recs_buffer.Append(rec_value.Value);
+            }
+        }
+    }
+    public void Merge(Nth other)
+    {
+        // Partial results are joined by plain concatenation, with no separator between them.
+        recs_buffer.Append(other.recs_buffer);
+    }
+
+    public SqlString Terminate()
+    {
+        String output = string.Empty;
+
+
+        // An empty buffer, including one holding only empty strings, is returned as a database
+        // null.
+        if (recs_buffer != null && recs_buffer.Length > 0)
+        {
+            output = recs_buffer.ToString();
+        }
+        else
+        {
+            output = null;
+        }
+        return new SqlString(output); 
+         
+    }
+    public void Read(BinaryReader r)
+    {
+        recs_buffer = new StringBuilder(r.ReadString());
+    }
+
+    public void Write(BinaryWriter w)
+    {
+        w.Write(recs_buffer.ToString());
+    }
+}
