@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Data.SqlTypes;
+using Xunit;
+
+// Jobs 24-29. These tests set the context connection's static handler, so they stay in this one
+// class and never run in parallel.
+public class ContextConnectionTests
+{
+    private readonly List<string> sent = new List<string>();
+    private IReadOnlyDictionary<string, object> parameters;
+
+    private void Answer(Func<string, object> answer, string database = "Sales")
+    {
+        sent.Clear();
+        SqlConnection.CurrentDatabase = database;
+        SqlConnection.Handler = (text, values) =>
+        {
+            sent.Add(text);
+            parameters = new Dictionary<string, object>(values);
+            return answer(text);
+        };
+    }
+
+    [Fact]
+    public void ObjectFilegroupTakesTheIndexOrTheTableQuery()
+    {
+        Answer(text => "FG_INDEX", "my]db");
+        Assert.Equal("FG_INDEX", ClrDDL.fn_object_filegroup("IX_Orders", " i ", "dbo.Orders").Value);
+        Assert.Contains("FROM [my]]db].[sys].[indexes] idx", sent[0]);
+        Assert.Contains("OBJECT_ID(@object_parent)", sent[0]);
+        Assert.Equal(new SqlString("IX_Orders"), parameters["@object_name"]);
+        Assert.Equal(new SqlString("dbo.Orders"), parameters["@object_parent"]);
+
+        Answer(text => DBNull.Value);
+        Assert.True(ClrDDL.fn_object_filegroup("Orders", "U", SqlString.Null).IsNull);
+        Assert.Contains("FROM [Sales].[sys].[all_objects] obj", sent[0]);
+        Assert.Contains("ISNULL(@object_parent, 'dbo')", sent[0]);
+        Assert.Equal(SqlString.Null, parameters["@object_parent"]);
+    }
+
+    [Fact]
+    public void ObjectPartitionschemeTakesTheIndexOrTheTableQuery()
+    {
+        Answer(text => "ps_OrderYear", "my]db");
+        Assert.Equal("ps_OrderYear", ClrDDL.fn_object_partitionscheme("IX_Orders", " i ", "dbo.Orders").Value);
+        Assert.Contains("INNER JOIN [my]]db].[sys].[partition_schemes] ps", sent[0]);
+        Assert.Contains("OBJECT_ID(@object_parent)", sent[0]);
+        Assert.Equal(new SqlString("dbo.Orders"), parameters["@object_parent"]);
+
+        Answer(text => DBNull.Value);
+        Assert.True(ClrDDL.fn_object_partitionscheme("Orders", "U", "dbo").IsNull);
+        Assert.Contains("ISNULL(@object_parent, 'dbo')", sent[0]);
+        Assert.Equal(new SqlString("Orders"), parameters["@object_name"]);
+    }
+
+    [Fact]
+    public void ObjectPartitioncolumnReadsTheTableOfTheCurrentDatabase()
+    {
+        Answer(text => "OrderYear", "my]db");
+        Assert.Equal("OrderYear", ClrDDL.fn_object_partitioncolumn("Orders", "dbo").Value);
+        Assert.Contains("INNER JOIN [my]]db].[sys].[index_columns] ic", sent[0]);
+        Assert.Equal(new SqlString("Orders"), parameters["@object_name"]);
+        Assert.Equal(new SqlString("dbo"), parameters["@object_parent"]);
+
+        Answer(text => DBNull.Value);
+        Assert.True(ClrDDL.fn_object_partitioncolumn("Orders", "dbo").IsNull);
+    }
+
+    [Fact]
+    public void ObjectDefinitionNeedsAKnownDatabase()
+    {
+        Answer(text => text.Contains("DB_NAME(@database_id)") ? "Sales" : "CREATE VIEW dbo.v AS SELECT 1");
+        Assert.Equal("CREATE VIEW dbo.v AS SELECT 1", ClrObjDef.fn_object_definition(7, 5).Value);
+        Assert.Equal(new SqlInt64(7), parameters["@object_id"]);
+        Assert.True(ClrObjDef.fn_object_definition(7, 0).IsNull);
+
+        Answer(text => DBNull.Value);
+        Assert.True(ClrObjDef.fn_object_definition(7, 99).IsNull);
+        Assert.Equal(new SqlInt64(99), parameters["@database_id"]);
+        Assert.Single(sent);
+    }
+
+    private void AnswerDelete(long rows, int matching, int notMatching)
+    {
+        Answer(text => text.Contains("sys.partitions") ? rows
+            : text.Contains("TRUNCATE") ? -1
+            : text.Contains("WHERE NOT (amount > 0)") ? notMatching
+            : text.Contains("WHERE (amount > 0)") ? (object)matching : throw new InvalidOperationException(text));
+    }
+
+    [Fact]
+    public void SmartDeleteTruncatesOnlyWhenEveryRowMatches()
+    {
+        AnswerDelete(0, 0, 0);
+        Assert.True(ClrSmartDML.fn_smart_delete("Orders", "dbo", "Sales", "amount > 0", 50, 1000, 100).Value);
+        Assert.Single(sent);
+        Assert.Equal("[Sales].[dbo].[Orders]", parameters["@object_name"]);
+
+        AnswerDelete(3, 0, 3);
+        Assert.True(ClrSmartDML.fn_smart_delete("Orders", "dbo", "Sales", "amount > 0", 50, 1000, 100).Value);
+
+        AnswerDelete(3, 1, 0);
+        ClrSmartDML.fn_smart_delete("Orders", "dbo", "Sales", "amount > 0", 50, 1000, 100);
+        Assert.Equal(" TRUNCATE TABLE [Sales].[dbo].[Orders]", sent[^1]);
+
+        AnswerDelete(3, 1, 1);
+        Assert.False(ClrSmartDML.fn_smart_delete("Orders", "dbo", "Sales", "amount > 0", 50, 1000, 100).Value);
+        Assert.DoesNotContain(sent, text => text.Contains("TRUNCATE"));
+    }
+
+    [Fact]
+    public void ObjectDbnameGivesTheCurrentDatabase()
+    {
+        Answer(text => text == " SELECT 'result' = DB_NAME()" ? SqlConnection.CurrentDatabase : null, "Sales");
+        Assert.Equal("Sales", ClrSmartDML.fn_object_dbname(1).Value);
+    }
+}
