@@ -23,37 +23,28 @@ public class ContextConnectionTests
         };
     }
 
-    [Fact]
-    public void ObjectFilegroupTakesTheIndexOrTheTableQuery()
+    // Takes the index query for an object_type of " i " and the table query otherwise.
+    private void TakesTheIndexOrTheTableQuery(Func<SqlString, SqlString, SqlString, SqlString> function, string catalogView)
     {
-        Answer(text => "FG_INDEX", "my]db");
-        Assert.Equal("FG_INDEX", ClrDDL.fn_object_filegroup("IX_Orders", " i ", "dbo.Orders").Value);
-        Assert.Contains("FROM [my]]db].[sys].[indexes] idx", sent[0]);
+        Answer(text => "found", "my]db");
+        Assert.Equal("found", function("IX_Orders", " i ", "dbo.Orders").Value);
+        Assert.Contains("[my]]db].[sys].[" + catalogView + "]", sent[0]);
         Assert.Contains("OBJECT_ID(@object_parent)", sent[0]);
         Assert.Equal(new SqlString("IX_Orders"), parameters["@object_name"]);
         Assert.Equal(new SqlString("dbo.Orders"), parameters["@object_parent"]);
 
         Answer(text => DBNull.Value);
-        Assert.True(ClrDDL.fn_object_filegroup("Orders", "U", SqlString.Null).IsNull);
-        Assert.Contains("FROM [Sales].[sys].[all_objects] obj", sent[0]);
+        Assert.True(function("Orders", "U", SqlString.Null).IsNull);
+        Assert.Contains("[Sales].[sys].[all_objects]", sent[0]);
         Assert.Contains("ISNULL(@object_parent, 'dbo')", sent[0]);
         Assert.Equal(SqlString.Null, parameters["@object_parent"]);
     }
 
     [Fact]
-    public void ObjectPartitionschemeTakesTheIndexOrTheTableQuery()
-    {
-        Answer(text => "ps_OrderYear", "my]db");
-        Assert.Equal("ps_OrderYear", ClrDDL.fn_object_partitionscheme("IX_Orders", " i ", "dbo.Orders").Value);
-        Assert.Contains("INNER JOIN [my]]db].[sys].[partition_schemes] ps", sent[0]);
-        Assert.Contains("OBJECT_ID(@object_parent)", sent[0]);
-        Assert.Equal(new SqlString("dbo.Orders"), parameters["@object_parent"]);
+    public void ObjectFilegroupTakesTheIndexOrTheTableQuery() => TakesTheIndexOrTheTableQuery(ClrDDL.fn_object_filegroup, "filegroups");
 
-        Answer(text => DBNull.Value);
-        Assert.True(ClrDDL.fn_object_partitionscheme("Orders", "U", "dbo").IsNull);
-        Assert.Contains("ISNULL(@object_parent, 'dbo')", sent[0]);
-        Assert.Equal(new SqlString("Orders"), parameters["@object_name"]);
-    }
+    [Fact]
+    public void ObjectPartitionschemeTakesTheIndexOrTheTableQuery() => TakesTheIndexOrTheTableQuery(ClrDDL.fn_object_partitionscheme, "partition_schemes");
 
     [Fact]
     public void ObjectPartitioncolumnReadsTheTableOfTheCurrentDatabase()

@@ -98,6 +98,7 @@ using System.Text;
         public void Read(BinaryReader r)
         {
             recs_buffer = new StringBuilder(r.ReadString());
+            recs_cnt = r.ReadInt64();
         }
 
         /// <summary>
@@ -106,9 +107,10 @@ using System.Text;
         /// <param name="w"></param>
         public void Write(BinaryWriter w)
         {
-            // The whole buffer is written as a single length-prefixed string, which Read restores
-            // with ReadString.
+            // The whole buffer is written as a single length-prefixed string, then the row count,
+            // which Read restores in the same order.
             w.Write(recs_buffer.ToString());
+            w.Write(recs_cnt);
         }
     }
 
@@ -565,14 +567,14 @@ using System.Text;
         public void Accumulate(SqlString rec_value)
         {
             // Counted before the null check, so only a non-null value in the very first row is
-            // stored.
+            // stored. It is followed by a comma, so Terminate finds it in a merged buffer too.
             recs_cnt++;
 
             if (rec_value.IsNull) 
                 return;
 
             // if true...
-            if (recs_cnt == 1) recs_buffer.Append(rec_value.Value);
+            if (recs_cnt == 1) recs_buffer.Append(rec_value.Value).Append(',');
         }
 
         /// <summary>
@@ -612,6 +614,7 @@ using System.Text;
         public void Read(BinaryReader r)
         {
             recs_buffer = new StringBuilder(r.ReadString());
+            recs_cnt = r.ReadInt64();
         }
 
         /// <summary>
@@ -620,9 +623,10 @@ using System.Text;
         /// <param name="w"></param>
         public void Write(BinaryWriter w)
         {
-            // The whole buffer is written as a single length-prefixed string, which Read restores
-            // with ReadString.
+            // The whole buffer is written as a single length-prefixed string, then the row count,
+            // which Read restores in the same order.
             w.Write(recs_buffer.ToString());
+            w.Write(recs_cnt);
         }
     }
 

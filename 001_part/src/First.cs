@@ -26,10 +26,10 @@ public class First : IBinarySerialize
         if (!rec_value.IsNull)
         {
             // Only the group's first row can be stored, and only when it is not null. A null first
-            // row leaves the buffer empty.
+            // row leaves the buffer empty. The comma lets Terminate find it in a merged buffer.
             if (recs_cnt == 1)
             {
-                recs_buffer.Append(rec_value.Value);
+                recs_buffer.Append(rec_value.Value).Append(',');
             }
         }
     }
@@ -62,10 +62,12 @@ public class First : IBinarySerialize
     public void Read(BinaryReader r)
     {
         recs_buffer = new StringBuilder(r.ReadString());
+        recs_cnt = r.ReadInt64();
     }
 
     public void Write(BinaryWriter w)
     {
         w.Write(recs_buffer.ToString());
+        w.Write(recs_cnt);
     }
 }

@@ -64,10 +64,12 @@ public class Nth : IBinarySerialize
     public void Read(BinaryReader r)
     {
         recs_buffer = new StringBuilder(r.ReadString());
+        recs_cnt = r.ReadInt64();
     }
 
     public void Write(BinaryWriter w)
     {
         w.Write(recs_buffer.ToString());
+        w.Write(recs_cnt);
     }
 }
