@@ -91,6 +91,7 @@ public class ContextConnectionTests
 
         AnswerDelete(3, 0, 3);
         Assert.True(ClrSmartDML.fn_smart_delete("Orders", "dbo", "Sales", "amount > 0", 50, 1000, 100).Value);
+        Assert.Equal(2, sent.Count);
 
         AnswerDelete(3, 1, 0);
         ClrSmartDML.fn_smart_delete("Orders", "dbo", "Sales", "amount > 0", 50, 1000, 100);
