@@ -128,7 +128,7 @@ static class Program
     {
         var function = type.GetMethod(method);
         var result = function.Invoke(null, ToSql(function, args));
-        Print(SqlName(function) + "(" + string.Join(", ", args.Select(Show)) + ")", result);
+        Print(Signature(function, args), result);
         return result;
     }
 
@@ -138,7 +138,7 @@ static class Program
     {
         var function = type.GetMethod(method);
         var fillRow = type.GetMethod(function.GetCustomAttribute<SqlFunctionAttribute>().FillRowMethodName, BindingFlags.NonPublic | BindingFlags.Static);
-        var call = SqlName(function) + "(" + string.Join(", ", args.Select(Show)) + ")";
+        var call = Signature(function, args);
         foreach (var item in (IEnumerable)function.Invoke(null, ToSql(function, args)) ?? Array.Empty<object>())
         {
             var values = new object[fillRow.GetParameters().Length];
@@ -148,7 +148,8 @@ static class Program
         }
     }
 
-    static string SqlName(MethodInfo function) => function.GetCustomAttribute<SqlFunctionAttribute>()?.Name ?? function.Name;
+    static string Signature(MethodInfo function, object[] args) =>
+        (function.GetCustomAttribute<SqlFunctionAttribute>()?.Name ?? function.Name) + "(" + string.Join(", ", args.Select(Show)) + ")";
 
     // Turns plain values into the Sql types of the method's parameters, null into their Null.
     static object[] ToSql(MethodInfo method, object[] values) => values.Select((value, i) =>
