@@ -47,12 +47,16 @@ public class AggregateTests
     {
         Assert.Equal("a", Result(typeof(FirstAgg), "a", "b"));
         Assert.Null(Result(typeof(FirstAgg), null, "b"));
+        foreach (var type in new[] { typeof(FirstAgg), typeof(First) })
+            Assert.Equal("a,b", Result(type, "a,b", "c"));
     }
 
     [Fact]
     public void LastAggTakesTheLastValue()
     {
         Assert.Equal("b", Result(typeof(LastAgg), "a", "b", null));
+        foreach (var type in new[] { typeof(LastAgg), typeof(Last) })
+            Assert.Equal("b,c", Result(type, "a", "b,c"));
     }
 
     [Fact]
@@ -66,6 +70,7 @@ public class AggregateTests
     {
         Assert.Equal("'a';'b'", Result(typeof(ListAgg), new object[] { "a", ";", "'" }, new object[] { null, ";", "'" }, new object[] { "b", ";", "'" }));
         Assert.Equal("a,b", Result(typeof(ListAgg), new object[] { "a", null, null }, new object[] { "b", null, null }));
+        Assert.Equal("a, b", Result(typeof(ListAgg), new object[] { "a", ", ", null }, new object[] { "b", ", ", null }));
     }
 
     [Fact]
@@ -73,6 +78,7 @@ public class AggregateTests
     {
         Assert.Equal("b", Result(typeof(ModeAgg), "b", "a", "b"));
         Assert.Null(Result(typeof(ModeAgg), "a", "b", "b", "a"));
+        Assert.Equal("a,b", Result(typeof(ModeAgg), "a,b", "c", "a,b"));
     }
 
     [Fact]
@@ -96,11 +102,12 @@ public class AggregateTests
     private static readonly object[] Letters = { "x", "z", "z" };
     private static readonly object[] Numbers = { 1.0, 3.0, 5.0, 7.0 };
     private static readonly object[] Listed = { new object[] { "x", ";", "'" }, new object[] { "y", ";", "'" } };
+    private static readonly object[] Second = { new object[] { "a", 2L }, new object[] { "b", 2L }, new object[] { "c", 2L }, new object[] { "d", 2L } };
 
     public static TheoryData<Type, object[]> Mergeable = new TheoryData<Type, object[]>
     {
         { typeof(FirstAgg), Letters }, { typeof(First), Letters }, { typeof(LastAgg), Letters }, { typeof(Last), Letters },
-        { typeof(ModeAgg), Letters }, { typeof(ListAgg), Listed },
+        { typeof(ModeAgg), Letters }, { typeof(ListAgg), Listed }, { typeof(NthAgg), Second }, { typeof(Nth), Second },
         { typeof(RangeAgg), Numbers }, { typeof(MedianAgg), Numbers }, { typeof(Median), Numbers },
     };
 

@@ -67,8 +67,10 @@ using System.Text;
         /// <param name="other"></param>
         public void Merge(NthAgg other)
         {
-            // The other partial's buffer is appended after this one's.
-            this.recs_buffer.Append(other.recs_buffer);
+            // The other partial counted its rows from one, and they follow this one's, so the value
+            // it kept is at position rec_no only when this partial has no rows.
+            if (recs_cnt == 0) this.recs_buffer.Append(other.recs_buffer);
+            recs_cnt += other.recs_cnt;
         }
 
         /// <summary>
@@ -144,12 +146,12 @@ using System.Text;
         /// </summary>
         public void Accumulate(SqlString value)
         {
-            // Null values are skipped. Every other value is stored followed by a comma, and
-            // Terminate relies on that separator.
+            // Null values are skipped. Every other value replaces the one before and is stored
+            // followed by a comma, so an empty string still counts as a value.
             if (value.IsNull)
                 return;
             else
-                recs_buffer.Append(value.Value).Append(',');
+                recs_buffer.Clear().Append(value.Value).Append(',');
         }
 
         /// <summary>
@@ -158,8 +160,8 @@ using System.Text;
         /// <param name="other"></param>
         public void Merge(LastAgg other)
         {
-            // The other partial's comma-terminated values follow this one's.
-            this.recs_buffer.Append(other.recs_buffer);
+            // The other partial's last value, when it has one, follows this one's.
+            if (other.recs_buffer.Length > 0) this.recs_buffer.Clear().Append(other.recs_buffer);
         }
 
         /// <summary>
@@ -170,17 +172,11 @@ using System.Text;
         {
             // Initialize the return string.
             string output  = string.Empty;
-            // Holds the upper bound of the split buffer, which Terminate then uses to pick the
-            // last stored value.
-            long   outlong = 0;
 
             if ((recs_buffer != null) && (recs_buffer.Length > 0))
             {
-                // Each value is stored with a trailing comma, so the split ends with an empty
-                // element and the last value sits just below the upper bound. For "a,b,c," the
-                // split gives four elements with upper bound 3, and index 2 holds "c".
-                outlong = recs_buffer.ToString().Split(',').GetUpperBound(0);
-                output  = recs_buffer.ToString().Split(',')[outlong - 1];
+                // The buffer holds the last value followed by its comma.
+                output  = recs_buffer.ToString(0, recs_buffer.Length - 1);
             }
             else
                 return null;
@@ -321,11 +317,17 @@ using System.Text;
         private StringBuilder recs_buffer;
 
         /// <summary>
+        /// Length of the delimiter that ends the buffer.
+        /// </summary>
+        private Int32 delimiter_len;
+
+        /// <summary>
         /// Here we can do the initial things.
         /// </summary>
         public void Init()
         {
             recs_buffer = new StringBuilder();
+            delimiter_len = 0;
         }
 
         /// <summary>
@@ -340,6 +342,7 @@ using System.Text;
             qualifier = qualifier.IsNull ? (SqlString)"" : qualifier;
             // A null delimiter falls back to a comma.
             delimiter = delimiter.IsNull ? (SqlString)",": delimiter;
+            delimiter_len = delimiter.Value.Length;
             recs_buffer
                 .Append(qualifier + (SqlString)rec_value.Value + qualifier)
                 .Append(delimiter);
@@ -353,6 +356,7 @@ using System.Text;
         {
             // The other partial's text, including its trailing delimiter, follows this one's, so
             // one trailing trim in Terminate still applies.
+            if (other.recs_buffer.Length > 0) delimiter_len = other.delimiter_len;
             recs_buffer.Append(other.recs_buffer);
         }
 
@@ -365,9 +369,9 @@ using System.Text;
             // Initialize the return string.
             String output = String.Empty;
 
-            // See if some data was passed...
+            // See if some data was passed... then drop the trailing delimiter.
             if ((recs_buffer != null) && (recs_buffer.Length > 0))
-                output = recs_buffer.ToString(0, recs_buffer.Length - 1);
+                output = recs_buffer.ToString(0, recs_buffer.Length - delimiter_len);
             else
                 return null;
 
@@ -381,6 +385,7 @@ using System.Text;
         public void Read(BinaryReader r)
         {
             recs_buffer = new StringBuilder(r.ReadString());
+            delimiter_len = r.ReadInt32();
         }
 
         /// <summary>
@@ -389,9 +394,10 @@ using System.Text;
         /// <param name="w"></param>
         public void Write(BinaryWriter w)
         {
-            // The whole buffer is written as a single length-prefixed string, which Read restores
-            // with ReadString.
+            // The whole buffer is written as a single length-prefixed string, then the delimiter's
+            // length, which Read restores in the same order.
             w.Write(recs_buffer.ToString());
+            w.Write(delimiter_len);
         }
     }
 
@@ -427,11 +433,12 @@ using System.Text;
         public void Accumulate(SqlString rec_value)
         {
             // Null values are skipped. Every other value is stored followed by a comma, and
-            // Terminate splits on that separator.
+            // Terminate splits on that separator; '%' and ',' inside a value are stored as %25
+            // and %2C, and Terminate turns them back.
             if (rec_value.IsNull) 
                 return;
             else 
-                recs_buffer.Append(rec_value.Value).Append(',');
+                recs_buffer.Append(rec_value.Value.Replace("%", "%25").Replace(",", "%2C")).Append(',');
         }
 
         /// <summary>
@@ -500,7 +507,7 @@ using System.Text;
                 return null;
 
             // Return string.
-            return new SqlString(highest_freq_item);
+            return new SqlString(highest_freq_item?.Replace("%2C", ",").Replace("%25", "%"));
         }
 
         /// <summary>
@@ -567,14 +574,14 @@ using System.Text;
         public void Accumulate(SqlString rec_value)
         {
             // Counted before the null check, so only a non-null value in the very first row is
-            // stored. It is followed by a comma, so Terminate finds it in a merged buffer too.
+            // stored.
             recs_cnt++;
 
             if (rec_value.IsNull) 
                 return;
 
             // if true...
-            if (recs_cnt == 1) recs_buffer.Append(rec_value.Value).Append(',');
+            if (recs_cnt == 1) recs_buffer.Append(rec_value.Value);
         }
 
         /// <summary>
@@ -583,8 +590,10 @@ using System.Text;
         /// <param name="other"></param>
         public void Merge(FirstAgg other)
         {
-            // The other partial's buffer is appended after this one's.
-            this.recs_buffer.Append(other.recs_buffer);
+            // The other partial's rows follow this one's, so its first value is the group's
+            // only when this partial has no rows.
+            if (recs_cnt == 0) this.recs_buffer.Append(other.recs_buffer);
+            recs_cnt += other.recs_cnt;
         }
 
         /// <summary>
@@ -597,9 +606,9 @@ using System.Text;
             // Initialize the return string.
             String output = String.Empty;
 
-            // Returns the text before the first comma of the buffer.
+            // The buffer holds the first row's value.
             if ((recs_buffer != null) && (recs_buffer.Length > 0))
-                output = recs_buffer.ToString().Split(',')[0];
+                output = recs_buffer.ToString();
             else
                 return null;
 

@@ -26,10 +26,10 @@ public class First : IBinarySerialize
         if (!rec_value.IsNull)
         {
             // Only the group's first row can be stored, and only when it is not null. A null first
-            // row leaves the buffer empty. The comma lets Terminate find it in a merged buffer.
+            // row leaves the buffer empty.
             if (recs_cnt == 1)
             {
-                recs_buffer.Append(rec_value.Value).Append(',');
+                recs_buffer.Append(rec_value.Value);
             }
         }
     }
@@ -39,7 +39,10 @@ public class First : IBinarySerialize
 
     public void Merge(First other)
     {
-        recs_buffer.Append( other.recs_buffer);
+        // The other partial's rows follow this one's, so its first value is the group's only when
+        // this partial has no rows.
+        if (recs_cnt == 0) recs_buffer.Append( other.recs_buffer);
+        recs_cnt += other.recs_cnt;
     }
 
     public SqlString Terminate()
@@ -48,8 +51,8 @@ public class First : IBinarySerialize
 
         if (recs_buffer != null && recs_buffer.Length > 0)
         {
-            // Keeps the text before the first comma of the stored or merged buffer.
-            output = recs_buffer.ToString().Split(',')[0];
+            // The buffer holds the first row's value.
+            output = recs_buffer.ToString();
         }
         else
         {

@@ -24,29 +24,25 @@ public class Last : IBinarySerialize
             return;
         }
 
-        // Each value is stored with a trailing comma, which Terminate relies on to find the last
-        // one.
-        recs_buffer.Append(value.Value).Append(',');
+        // Each value replaces the one before and is stored with a trailing comma, so an empty
+        // string still counts as a value.
+        recs_buffer.Clear().Append(value.Value).Append(',');
     }
     public void Merge(Last other)
     {
-        recs_buffer.Append(other.recs_buffer);
+        // The other partial's last value, when it has one, follows this one's.
+        if (other.recs_buffer.Length > 0) recs_buffer.Clear().Append(other.recs_buffer);
     }
 
     public SqlString Terminate()
     {
         String output = string.Empty;
-        long len = 0;
 
 
         if (recs_buffer != null && recs_buffer.Length > 0)
         {
-            // The trailing comma leaves an empty final element, so the upper bound equals the
-            // value count. For example, "a,b," splits into three elements, the upper bound is 2,
-            // and element 1 is "b".
-            len = recs_buffer.ToString().Split(',').GetUpperBound(0);
-
-            output = recs_buffer.ToString().Split(',')[len - 1];
+            // The buffer holds the last value followed by its comma.
+            output = recs_buffer.ToString(0, recs_buffer.Length - 1);
 
         }
         else

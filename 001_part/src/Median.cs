@@ -7,7 +7,7 @@ using System.IO;
 
 [Serializable]
 [SqlUserDefinedAggregate(Format.UserDefined, IsInvariantToNulls = false,
-    IsInvariantToDuplicates = false, IsInvariantToOrder = false, MaxByteSize = 8000)]
+    IsInvariantToDuplicates = false, IsInvariantToOrder = false, MaxByteSize = -1)]
 
 
 public struct Median : IBinarySerialize

@@ -39,8 +39,10 @@ public class Nth : IBinarySerialize
     }
     public void Merge(Nth other)
     {
-        // Partial results are joined by plain concatenation, with no separator between them.
-        recs_buffer.Append(other.recs_buffer);
+        // The other partial counted its rows from one, and they follow this one's, so the value it
+        // kept is at position rec_no only when this partial has no rows.
+        if (recs_cnt == 0) recs_buffer.Append(other.recs_buffer);
+        recs_cnt += other.recs_cnt;
     }
 
     public SqlString Terminate()
