@@ -87,6 +87,8 @@ public class FunctionTests
         Assert.Equal(0, JaroWinkler.FirstIndexOf("hello", null).Value);
         Assert.False(JaroWinkler.Contains(null, "o").Value);
         Assert.True(JaroWinkler.Contains("hello", null).Value);
+        Assert.Equal(-1, JaroWinkler.FirstIndexOfPattern(null, "[0-9]+").Value);
+        Assert.Equal(0, JaroWinkler.FirstIndexOfPattern("order", null).Value);
     }
 
     // Reads a table-valued function's rows as SQL Server does, through its FillRowMethodName.
@@ -142,6 +144,7 @@ public class FunctionTests
     public void RegexInstrGivesTheFirstMatchIndex()
     {
         Assert.Equal(3, RegexFn.RegExInstr("a1b22c333", "[0-9]{2}", false).Value);
+        Assert.Equal(-1, RegexFn.RegExInstr("abc", "[0-9]", false).Value);
     }
 
     [Fact]

@@ -98,6 +98,12 @@ public class JaroWinkler
     [SqlFunction]
     public static SqlInt32 FirstIndexOfPattern(string text, string pattern)
     {
+        if (pattern == null || pattern.GetType() == typeof(DBNull))
+            pattern = "";
+
+        if (text == null || text.GetType() == typeof(DBNull))
+            text = "";
+
         // The pattern is compiled on every call.
         Regex rg = new Regex(pattern);
         if (!rg.IsMatch(text))

@@ -85,9 +85,9 @@ namespace RegexTools
         {
             if (input.IsNull || pattern.IsNull)
                 return (SqlInt64)0L;
-            // When nothing matches, Match.Index is 0, the same as a match at the first character,
-            // so a caller cannot tell the two apart.
-            return (long)Regex.Match(input.Value, pattern.Value, ignore_case.Value ? RegexOptions.IgnoreCase : RegexOptions.None).Index;
+            // Zero-based index of the first match, and -1 when nothing matches.
+            Match match = Regex.Match(input.Value, pattern.Value, ignore_case.Value ? RegexOptions.IgnoreCase : RegexOptions.None);
+            return match.Success ? (long)match.Index : -1L;
         }
 
         [SqlFunction(DataAccess = DataAccessKind.None, IsDeterministic = true, IsPrecise = true, Name = "fn_regex_substr", SystemDataAccess = SystemDataAccessKind.None)]
