@@ -83,7 +83,7 @@ static class Program
     static object Answer(string text, IReadOnlyDictionary<string, object> parameters)
     {
         string Value(string name) => ((INullable)parameters[name]).IsNull ? null : parameters[name].ToString();
-        if (text.Contains("OBJECT_DEFINITION(@object_id)"))
+        if (text.Contains("FROM [Sales].sys.all_sql_modules"))
             return Definitions.TryGetValue(((SqlInt64)parameters["@object_id"]).Value, out var definition) ? definition : DBNull.Value;
         if (text.Contains("DB_NAME(@database_id)"))
             return Databases.TryGetValue(((SqlInt64)parameters["@database_id"]).Value, out var database) ? database : DBNull.Value;

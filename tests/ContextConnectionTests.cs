@@ -62,15 +62,18 @@ public class ContextConnectionTests
     [Fact]
     public void ObjectDefinitionNeedsAKnownDatabase()
     {
-        Answer(text => text.Contains("DB_NAME(@database_id)") ? "Sales" : "CREATE VIEW dbo.v AS SELECT 1");
-        Assert.Equal("CREATE VIEW dbo.v AS SELECT 1", ClrObjDef.fn_object_definition(7, 5).Value);
+        // The view lives in the database Archive, not in the current database Sales.
+        Answer(text => text.Contains("DB_NAME(") ? "Archive" : text.Contains("FROM [Archive].sys.all_sql_modules") ? "CREATE VIEW dbo.v AS SELECT 1" : DBNull.Value);
+        Assert.Equal("CREATE VIEW dbo.v AS SELECT 1", ClrObjDef.fn_object_definition(7, 6).Value);
         Assert.Equal(new SqlInt64(7), parameters["@object_id"]);
+        Assert.Equal("CREATE VIEW dbo.v AS SELECT 1", ClrSmartDML.fn_object_definition(7, 6).Value);
         Assert.True(ClrObjDef.fn_object_definition(7, 0).IsNull);
 
         Answer(text => DBNull.Value);
         Assert.True(ClrObjDef.fn_object_definition(7, 99).IsNull);
         Assert.Equal(new SqlInt64(99), parameters["@database_id"]);
         Assert.Single(sent);
+        Assert.True(ClrSmartDML.fn_object_definition(7, 99).IsNull);
     }
 
     private void AnswerDelete(long rows, int matching, int notMatching)
@@ -94,12 +97,16 @@ public class ContextConnectionTests
         Assert.Equal(2, sent.Count);
 
         AnswerDelete(3, 1, 0);
-        ClrSmartDML.fn_smart_delete("Orders", "dbo", "Sales", "amount > 0", 50, 1000, 100);
+        Assert.True(ClrSmartDML.fn_smart_delete("Orders", "dbo", "Sales", "amount > 0", 50, 1000, 100).Value);
         Assert.Equal(" TRUNCATE TABLE [Sales].[dbo].[Orders]", sent[^1]);
 
         AnswerDelete(3, 1, 1);
         Assert.False(ClrSmartDML.fn_smart_delete("Orders", "dbo", "Sales", "amount > 0", 50, 1000, 100).Value);
         Assert.DoesNotContain(sent, text => text.Contains("TRUNCATE"));
+
+        // A table that does not exist has no partitions, so the count query returns no row.
+        Answer(text => null);
+        Assert.True(ClrSmartDML.fn_smart_delete("Missing", "dbo", "Sales", "amount > 0", 50, 1000, 100).Value);
     }
 
     [Fact]

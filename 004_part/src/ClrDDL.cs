@@ -21,7 +21,7 @@ public class ClrDDL
         // The context connection runs inside the calling session, so the query sees the caller's
         // current database and permissions. Reading the catalog this way is why the attribute
         // declares both user and system data access.
-        SqlConnection _SqlConnection = new SqlConnection("context connection=true");
+        using (SqlConnection _SqlConnection = new SqlConnection("context connection=true"))
         using (SqlCommand _SqlCommand = new SqlCommand())
         {
             _SqlConnection.Open();
@@ -97,7 +97,7 @@ public class ClrDDL
         string _Result = null;
         string _DatabaseName = String.Empty;
 
-        SqlConnection _SqlConnection = new SqlConnection("context connection=true");
+        using (SqlConnection _SqlConnection = new SqlConnection("context connection=true"))
         using (SqlCommand _SqlCommand = new SqlCommand())
         {
             _SqlConnection.Open();
@@ -177,7 +177,7 @@ public class ClrDDL
         string _Result = null;
         string _DatabaseName = String.Empty;
 
-        SqlConnection _SqlConnection = new SqlConnection("context connection=true");
+        using (SqlConnection _SqlConnection = new SqlConnection("context connection=true"))
         using (SqlCommand _SqlCommand = new SqlCommand())
         {
             _SqlConnection.Open();
@@ -199,7 +199,7 @@ FROM (
   INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[indexes] idx
       ON obj.[object_id] = idx.[object_id]
   INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[index_columns] ic
-      ON ic.index_id = idx.data_space_id
+      ON ic.index_id = idx.index_id
       AND ic.object_id = obj.object_id
   INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[columns] c
       ON c.object_id = ic.object_id

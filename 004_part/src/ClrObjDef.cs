@@ -17,8 +17,7 @@ public class ClrObjDef
 
         // The context connection reuses the calling session and must be opened inside the function
         // call.
-        SqlConnection conn = new SqlConnection("context connection=true");
-
+        using (SqlConnection conn = new SqlConnection("context connection=true"))
         using (SqlCommand command = new SqlCommand())
         {
             //open my sql connection
@@ -39,9 +38,9 @@ public class ClrObjDef
             }
 
             //define the command
-            command.CommandText = "SELECT 'result' = OBJECT_DEFINITION(@object_id);";
-            // Both parameters stay on the same command, so @database_id is still bound here;
-            // OBJECT_DEFINITION runs against the current database, not the one named above.
+            command.CommandText = "SELECT 'result' = (SELECT [definition] FROM [" + sDBName.Replace("]", "]]") + "].sys.all_sql_modules WHERE [object_id] = @object_id);";
+            // Both parameters stay on the same command, so @database_id is still bound here; the
+            // definition is read from the catalog of the database named above.
             command.Parameters.AddWithValue("@object_id", object_id);
 
             //get the definition text

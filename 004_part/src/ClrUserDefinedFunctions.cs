@@ -9,7 +9,7 @@ public class ClrUserDefinedFunctions
     {
         // The context connection reuses the calling session and only works when SQL Server invokes
         // this code.
-        SqlConnection connection = new SqlConnection("context connection=true");
+        using (SqlConnection connection = new SqlConnection("context connection=true"))
         using (SqlCommand command = new SqlCommand())
         {
             connection.Open();

@@ -13,7 +13,7 @@ public class ClrSmartDML
     var db = object_db.ToString().Replace("]", "]]");
     var schema = object_schema.ToString().Replace("]", "]]");
     var name = object_name.ToString().Replace("]", "]]");
-    var connection = new SqlConnection("context connection=true");
+    using (var connection = new SqlConnection("context connection=true"))
     using (var command = new SqlCommand())
     {
 		connection.Open();
@@ -24,7 +24,7 @@ public class ClrSmartDML
 								" AND p.[object_id] = OBJECT_ID(@object_name) " +
 								" GROUP BY p.[object_id] ";
 		command.Parameters.AddWithValue("@object_name", "[" + db + "].[" + schema + "].[" + name + "]");
-		rowcnt = (long)command.ExecuteScalar();
+		rowcnt = Convert.ToInt64(command.ExecuteScalar());
 		command.Parameters.Clear();
 		if (rowcnt == 0) return true;
 		command.CommandText = " SELECT 'DelCnt' = COUNT(*) FROM (SELECT TOP 1 NULL " +
@@ -39,7 +39,8 @@ public class ClrSmartDML
 		if (delcnt == 0)
 		{
 			command.CommandText = " TRUNCATE TABLE [" + db + "].[" + schema + "].[" + name + "]";
-			if (command.ExecuteNonQuery() > 0) return true;
+			// TRUNCATE reports no row count, which ExecuteNonQuery gives as -1.
+			if (command.ExecuteNonQuery() != 0) return true;
 			return false;
 		}
     }
@@ -50,7 +51,7 @@ public class ClrSmartDML
   public static SqlString fn_object_drop(SqlInt64 object_id)
   {
     var result = string.Empty;
-    var connection = new SqlConnection("context connection=true");
+    using (var connection = new SqlConnection("context connection=true"))
     using (var command = new SqlCommand())
     {
 		connection.Open();
@@ -65,7 +66,7 @@ public class ClrSmartDML
   public static SqlString fn_object_type(SqlInt64 object_id)
   {
     var result = string.Empty;
-    var connection = new SqlConnection("context connection=true");
+    using (var connection = new SqlConnection("context connection=true"))
     using (var command = new SqlCommand())
     {
 		connection.Open();
@@ -80,7 +81,7 @@ public class ClrSmartDML
   public static SqlString fn_object_dbname(SqlInt64 object_id)
   {
     var result = string.Empty;
-    var connection = new SqlConnection("context connection=true");
+    using (var connection = new SqlConnection("context connection=true"))
     using (var command = new SqlCommand())
     {
 		connection.Open();
@@ -99,18 +100,19 @@ public class ClrSmartDML
     var schema_name = string.Empty;
     var db_name = string.Empty;
     var def = string.Empty;
-    var connection = new SqlConnection("context connection=true");
+    using (var connection = new SqlConnection("context connection=true"))
     using (var command = new SqlCommand())
     {
 		connection.Open();
 		command.Connection = connection;
 		command.CommandText = " SELECT 'result' = DB_NAME(" + database_id.ToString() + ")";
 		result = command.ExecuteScalar().ToString();
-		if (database_id <= 0 || result == null)
+		if (database_id <= 0 || String.IsNullOrEmpty(result))
 		{
 			return null;
 		}
-		command.CommandText = "SELECT 'result' = OBJECT_DEFINITION(" + object_id.ToString() + ");";
+		command.CommandText = "SELECT 'result' = (SELECT [definition] FROM [" + result.Replace("]", "]]") + "].sys.all_sql_modules WHERE [object_id] = @object_id);";
+		command.Parameters.AddWithValue("@object_id", object_id);
 		def = command.ExecuteScalar().ToString();
 		if (def == null)
 		{

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace System.Data.SqlClient
 {
-    public class SqlConnection
+    public class SqlConnection : IDisposable
     {
         public static Func<string, IReadOnlyDictionary<string, object>, object> Handler;
         public static string CurrentDatabase;
@@ -22,6 +22,10 @@ namespace System.Data.SqlClient
         {
             if (Handler == null)
                 throw new InvalidOperationException("The context connection is available only inside SQL Server.");
+        }
+
+        public void Dispose()
+        {
         }
     }
 
