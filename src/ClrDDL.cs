@@ -41,8 +41,8 @@ public class ClrDDL
                 _SqlCommand.CommandText = @" SELECT TOP 1 'fg_name' = NULLIF(fg_name,'') FROM (
   SELECT 'fg_name' = NULL UNION
   SELECT DISTINCT 'fg_name' = fg.name
-  FROM [" + _DatabaseName.ToString() + @"].[sys].[indexes] idx
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[filegroups] fg
+  FROM [" + _DatabaseName + @"].[sys].[indexes] idx
+  INNER JOIN [" + _DatabaseName + @"].[sys].[filegroups] fg
       ON idx.data_space_id = fg.data_space_id
   WHERE idx.[name] = @object_name
       AND idx.[object_id] = OBJECT_ID(@object_parent)
@@ -55,12 +55,12 @@ public class ClrDDL
                 _SqlCommand.CommandText = @" SELECT TOP 1 'fg_name' = NULLIF(fg_name,'') FROM (
   SELECT 'fg_name' = NULL UNION
   SELECT DISTINCT 'fg_name' = fg.name
-  FROM [" + _DatabaseName.ToString() + @"].[sys].[all_objects] obj
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[schemas] sch
+  FROM [" + _DatabaseName + @"].[sys].[all_objects] obj
+  INNER JOIN [" + _DatabaseName + @"].[sys].[schemas] sch
       ON obj.[schema_id] = sch.[schema_id]
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[indexes] idx
+  INNER JOIN [" + _DatabaseName + @"].[sys].[indexes] idx
       ON obj.[object_id] = idx.[object_id]
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[filegroups] fg
+  INNER JOIN [" + _DatabaseName + @"].[sys].[filegroups] fg
       ON idx.data_space_id = fg.data_space_id
   WHERE idx.[type] IN(0,1)
 	     AND sch.[name] = ISNULL(@object_parent, 'dbo')
@@ -114,17 +114,17 @@ public class ClrDDL
  FROM (
   SELECT 'ps_name' = NULL UNION
   SELECT DISTINCT 'ps_name' = ps.name
-  FROM [" + _DatabaseName.ToString() + @"].[sys].[partitions] p
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[all_objects] obj
+  FROM [" + _DatabaseName + @"].[sys].[partitions] p
+  INNER JOIN [" + _DatabaseName + @"].[sys].[all_objects] obj
       ON p.[object_id] = obj.[object_id]
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[schemas] sch
+  INNER JOIN [" + _DatabaseName + @"].[sys].[schemas] sch
       ON obj.[schema_id] = sch.[schema_id]
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[indexes] idx
+  INNER JOIN [" + _DatabaseName + @"].[sys].[indexes] idx
       ON obj.[object_id] = idx.[object_id]
       AND p.index_id = idx.index_id
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[data_spaces] d
+  INNER JOIN [" + _DatabaseName + @"].[sys].[data_spaces] d
       ON d.data_space_id = idx.data_space_id
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[partition_schemes] ps
+  INNER JOIN [" + _DatabaseName + @"].[sys].[partition_schemes] ps
       ON d.data_space_id = ps.data_space_id
   WHERE idx.[object_id] = OBJECT_ID(@object_parent)
       AND idx.[name] = @object_name
@@ -138,17 +138,17 @@ public class ClrDDL
  FROM (
   SELECT 'ps_name' = NULL UNION
   SELECT DISTINCT 'ps_name' = ps.name
-  FROM [" + _DatabaseName.ToString() + @"].[sys].[partitions] p
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[all_objects] obj
+  FROM [" + _DatabaseName + @"].[sys].[partitions] p
+  INNER JOIN [" + _DatabaseName + @"].[sys].[all_objects] obj
       ON p.[object_id] = obj.[object_id]
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[schemas] sch
+  INNER JOIN [" + _DatabaseName + @"].[sys].[schemas] sch
       ON obj.[schema_id] = sch.[schema_id]
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[indexes] idx
+  INNER JOIN [" + _DatabaseName + @"].[sys].[indexes] idx
       ON obj.[object_id] = idx.[object_id]
       AND p.index_id = idx.index_id
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[data_spaces] d
+  INNER JOIN [" + _DatabaseName + @"].[sys].[data_spaces] d
       ON d.data_space_id = idx.data_space_id
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[partition_schemes] ps
+  INNER JOIN [" + _DatabaseName + @"].[sys].[partition_schemes] ps
       ON d.data_space_id = ps.data_space_id
   WHERE sch.[name] = ISNULL(@object_parent, 'dbo')
       AND obj.[name] = @object_name
@@ -193,15 +193,15 @@ FROM (
   SELECT 'pc_name' = NULL
   UNION
   SELECT DISTINCT 'pc_name' = c.name
-  FROM [" + _DatabaseName.ToString() + @"].[sys].[all_objects] obj
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[schemas] sch
+  FROM [" + _DatabaseName + @"].[sys].[all_objects] obj
+  INNER JOIN [" + _DatabaseName + @"].[sys].[schemas] sch
       ON obj.[schema_id] = sch.[schema_id]
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[indexes] idx
+  INNER JOIN [" + _DatabaseName + @"].[sys].[indexes] idx
       ON obj.[object_id] = idx.[object_id]
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[index_columns] ic
+  INNER JOIN [" + _DatabaseName + @"].[sys].[index_columns] ic
       ON ic.index_id = idx.index_id
       AND ic.object_id = obj.object_id
-  INNER JOIN [" + _DatabaseName.ToString() + @"].[sys].[columns] c
+  INNER JOIN [" + _DatabaseName + @"].[sys].[columns] c
       ON c.object_id = ic.object_id
       AND c.column_id = ic.column_id
   WHERE ic.partition_ordinal > 0

@@ -116,7 +116,7 @@ public class ClrSmartDML
 		def = command.ExecuteScalar().ToString();
 		if (def == null)
 		{
-			command.CommandText = "SELECT 'result' = [schema] FROM " + result.ToString() + ".sys.all_objects WHERE id = " + object_id.ToString();
+			command.CommandText = "SELECT 'result' = [schema] FROM " + result + ".sys.all_objects WHERE id = " + object_id.ToString();
 			schema_name = command.ExecuteScalar().ToString();
 		}
     }

@@ -47,13 +47,13 @@ public struct Median : IBinarySerialize
         {
             // With an even count, this averages the two middle values. For example, [1,3,4,8]
             // gives Count 2 and (4+3)/2 = 3.5.
-            return (SqlDouble)((((ld[Count]) + (ld[Count - 1])) / 2));
+            return (ld[Count] + ld[Count - 1]) / 2;
         }
         else
         {
             // With an odd count, integer division points at the middle value. For example, [1,3,4]
             // gives index 1, which is 3.
-            return (SqlDouble)((ld[Count]));
+            return ld[Count];
         }
     }
 

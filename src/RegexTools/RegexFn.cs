@@ -20,7 +20,7 @@ namespace RegexTools
         {
             if (input.IsNull || pattern.IsNull)
                 return SqlBoolean.Null;
-            return new SqlBoolean(Regex.IsMatch((string)input.Value, (string)pattern.Value, ignore_case.Value ? RegexOptions.IgnoreCase : RegexOptions.None));
+            return new SqlBoolean(Regex.IsMatch(input.Value, pattern.Value, ignore_case.Value ? RegexOptions.IgnoreCase : RegexOptions.None));
         }
 
         [SqlFunction(DataAccess = DataAccessKind.None, IsDeterministic = true, IsPrecise = true, Name = "fn_regex_replace", SystemDataAccess = SystemDataAccessKind.None)]
@@ -76,18 +76,18 @@ namespace RegexTools
         {
             // Null text or pattern counts as zero matches instead of null.
             if (input.IsNull || pattern.IsNull)
-                return (SqlInt64)0L;
-            return (long)Regex.Matches(input.Value, pattern.Value, ignore_case.Value ? RegexOptions.IgnoreCase : RegexOptions.None).Count;
+                return 0L;
+            return Regex.Matches(input.Value, pattern.Value, ignore_case.Value ? RegexOptions.IgnoreCase : RegexOptions.None).Count;
         }
 
         [SqlFunction(DataAccess = DataAccessKind.None, IsDeterministic = true, IsPrecise = true, Name = "fn_regex_instr", SystemDataAccess = SystemDataAccessKind.None)]
         public static SqlInt64 RegExInstr(SqlString input, SqlString pattern, SqlBoolean ignore_case)
         {
             if (input.IsNull || pattern.IsNull)
-                return (SqlInt64)0L;
+                return 0L;
             // Zero-based index of the first match, and -1 when nothing matches.
             Match match = Regex.Match(input.Value, pattern.Value, ignore_case.Value ? RegexOptions.IgnoreCase : RegexOptions.None);
-            return match.Success ? (long)match.Index : -1L;
+            return match.Success ? match.Index : -1L;
         }
 
         [SqlFunction(DataAccess = DataAccessKind.None, IsDeterministic = true, IsPrecise = true, Name = "fn_regex_substr", SystemDataAccess = SystemDataAccessKind.None)]
@@ -100,7 +100,7 @@ namespace RegexTools
                 // start is a zero-based offset into the text and occurence a zero-based match
                 // number, so start 2 and occurence 1 on "a1b2c3" searches "b2c3" and returns the
                 // second match.
-                return (SqlString)Regex.Matches(input.ToString().Substring((int)start.Value), pattern.Value, ignore_case.Value ? RegexOptions.IgnoreCase : RegexOptions.None)[(int)occurence.Value].Value;
+                return Regex.Matches(input.ToString().Substring((int)start.Value), pattern.Value, ignore_case.Value ? RegexOptions.IgnoreCase : RegexOptions.None)[(int)occurence.Value].Value;
             }
             catch 
             {
