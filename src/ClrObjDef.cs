@@ -10,9 +10,6 @@ public class ClrObjDef
     {
         //declare my constituents
         string sDBName = String.Empty;
-        string sSQLExec = String.Empty;
-        string sSchema = String.Empty;
-        string sName = String.Empty;
         string sTxtBuff = String.Empty;
 
         // The context connection reuses the calling session and must be opened inside the function

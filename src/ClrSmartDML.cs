@@ -7,7 +7,6 @@ public class ClrSmartDML
   [SqlFunction(DataAccess=DataAccessKind.Read, SystemDataAccess=SystemDataAccessKind.Read)]
   public static SqlBoolean fn_smart_delete( SqlString object_name, SqlString object_schema, SqlString object_db, SqlString where_clause,SqlInt16 threshold_percent,SqlInt32 large_table_threshold, SqlInt32 comit_size)
   {
-    var result = string.Empty;
     var rowcnt = 0L;
     var delcnt = 0;
     var db = object_db.ToString().Replace("]", "]]");
@@ -96,9 +95,7 @@ public class ClrSmartDML
   public static SqlString fn_object_definition(SqlInt64 object_id, SqlInt64 database_id)
   {
     var result = string.Empty;
-    var type_desc = string.Empty;
     var schema_name = string.Empty;
-    var db_name = string.Empty;
     var def = string.Empty;
     using (var connection = new SqlConnection("context connection=true"))
     using (var command = new SqlCommand())

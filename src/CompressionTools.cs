@@ -25,7 +25,6 @@ public class CompressionTools
         gzip.Write(input, 0, input.Length);
         gzip.Flush();
         gzip.Close();
-        gzip = null;
 
         // SqlBytes takes the MemoryStream as it stands, positioned at the end of the compressed
         // data.
@@ -44,19 +43,14 @@ public class CompressionTools
         try
         {
             // Reads in 10000-byte chunks until Read returns 0 at the end of the compressed data.
-            while ((count = gzip.Read(buffer, 0, 10000)) > 0)
+            while ((count = gzip.Read(buffer, 0, buffer.Length)) > 0)
             {
                 ms.Write(buffer, 0, count);
             }
         }
-        catch (Exception)
-        {
-            throw;
-        }
         finally
         {
             gzip.Close();
-            gzip = null;
         }
         return new SqlBytes(ms);
     }
