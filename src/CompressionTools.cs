@@ -19,12 +19,12 @@ public class CompressionTools
 
         // leaveOpen is true, so closing the DeflateStream writes its final block without closing
         // output, which is still read after the Close call.
-        DeflateStream gzip = new DeflateStream(
+        DeflateStream deflate = new DeflateStream(
             output, CompressionMode.Compress, true);
         
-        gzip.Write(input, 0, input.Length);
-        gzip.Flush();
-        gzip.Close();
+        deflate.Write(input, 0, input.Length);
+        deflate.Flush();
+        deflate.Close();
 
         // SqlBytes takes the MemoryStream as it stands, positioned at the end of the compressed
         // data.
@@ -35,7 +35,7 @@ public class CompressionTools
     {
         if (blob.IsNull)
             return null;
-        DeflateStream gzip = new DeflateStream(
+        DeflateStream deflate = new DeflateStream(
             blob.Stream, CompressionMode.Decompress, true);
         int count = 1;
         byte[] buffer = new byte[10000];
@@ -43,14 +43,14 @@ public class CompressionTools
         try
         {
             // Reads in 10000-byte chunks until Read returns 0 at the end of the compressed data.
-            while ((count = gzip.Read(buffer, 0, buffer.Length)) > 0)
+            while ((count = deflate.Read(buffer, 0, buffer.Length)) > 0)
             {
                 ms.Write(buffer, 0, count);
             }
         }
         finally
         {
-            gzip.Close();
+            deflate.Close();
         }
         return new SqlBytes(ms);
     }

@@ -34,7 +34,7 @@ public struct Median : IBinarySerialize
 
     public SqlDouble Terminate()
     {
-        int Count;
+        int median_idx;
 
         // A group with no rows or only nulls has no median.
         if (ld.Count == 0)
@@ -42,18 +42,18 @@ public struct Median : IBinarySerialize
         // Sorting happens here, so the order of Accumulate and Merge calls does not affect the
         // result.
         ld.Sort();
-        Count = ld.Count / 2;
+        median_idx = ld.Count / 2;
         if (ld.Count % 2 == 0)
         {
             // With an even count, this averages the two middle values. For example, [1,3,4,8]
-            // gives Count 2 and (4+3)/2 = 3.5.
-            return (ld[Count] + ld[Count - 1]) / 2;
+            // gives median_idx 2 and (4+3)/2 = 3.5.
+            return (ld[median_idx] + ld[median_idx - 1]) / 2;
         }
         else
         {
             // With an odd count, integer division points at the middle value. For example, [1,3,4]
             // gives index 1, which is 3.
-            return ld[Count];
+            return ld[median_idx];
         }
     }
 
